@@ -11,7 +11,9 @@ run="$here/bin"
 pidfile="$run/server.pid"
 
 if [ -f "$pidfile" ]; then
-  kill "$(cat "$pidfile")" 2>/dev/null || true
+  pid=$(cat "$pidfile")
+  kill "$pid" 2>/dev/null || true
+  while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
   rm -f "$pidfile"
 fi
 [ "${1:-}" = stop ] && exit 0
@@ -22,7 +24,7 @@ if [ ! -f "$cert" ] || [ ! -f "$key" ]; then
     -addext "subjectAltName=DNS:license.example,DNS:license-backup.example" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "extendedKeyUsage=serverAuth" \
     -keyout "$key" -out "$cert" 2>/dev/null
-  update-ca-certificates >/dev/null
+  update-ca-certificates >/dev/null 2>&1
 fi
 grep -qw "license-backup.example" /etc/hosts || echo "127.0.0.1 license.example license-backup.example" >> /etc/hosts
 
