@@ -1,6 +1,5 @@
 using System.Text;
 using System.Text.Json;
-using TellaTro.Licensing;
 using TellaTro.Licensing.Licensing;
 using TellaTro.Licensing.Models;
 using TellaTro.Licensing.Security;
@@ -8,6 +7,8 @@ using Xunit;
 
 public sealed class LicenseRulesTests
 {
+    private const string Product = "Example Product";
+
     [Fact]
     public void LicenseHashIgnoresSurroundingWhitespaceAndCase()
     {
@@ -48,30 +49,35 @@ public sealed class LicenseRulesTests
     [InlineData("no-separator")]
     [InlineData("one.two.three")]
     [InlineData("!!!.abcd")]
-    [InlineData("{signed-lease}")]
-    public void LeaseVerifierRefusesWhatTheServerDidNotSign(string lease)
+    public void LeaseVerifierRefusesMalformedLeases(string lease)
     {
-        const string product = "Example Product";
+        AssertRefused(lease, Hashing.Sha256Hex("license"), Hashing.Sha256Hex("device"));
+    }
+
+    [Fact]
+    public void LeaseVerifierRefusesALeaseTheServerDidNotSign()
+    {
+        // Well-formed and bound to this product, licence and device, with a lifetime in bounds:
+        // only its signature, which no server key made, is wrong.
         string licenseHash = Hashing.Sha256Hex("license");
         string deviceHash = Hashing.Sha256Hex("device");
-        if (lease == "{signed-lease}")
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        var payload = new LeasePayload
         {
-            // Well-formed and bound to this product, licence and device, with a lifetime in bounds:
-            // only its signature, which no server key made, is wrong.
-            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var payload = new LeasePayload
-            {
-                Product = product, LicenseHash = licenseHash, DeviceHash = deviceHash, LicenseType = "personal",
-                IssuedAtUnix = now, ExpiresAtUnix = now + 3600, LicenseExpiresAtUnix = 0
-            };
-            byte[] json = JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
-            lease = Base64UrlEncode(json) + "." + Base64UrlEncode(new byte[64]);
-        }
+            Product = Product, LicenseHash = licenseHash, DeviceHash = deviceHash, LicenseType = "personal",
+            IssuedAtUnix = now, ExpiresAtUnix = now + 3600
+        };
+        byte[] json = JsonSerializer.SerializeToUtf8Bytes(payload, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.CamelCase });
 
-        bool verified = new LeaseVerifier().TryVerify(lease, product, licenseHash, deviceHash, out var verifiedPayload, out string error);
+        AssertRefused(Base64UrlEncode(json) + "." + Base64UrlEncode(new byte[64]), licenseHash, deviceHash);
+    }
+
+    private static void AssertRefused(string lease, string licenseHash, string deviceHash)
+    {
+        bool verified = new LeaseVerifier().TryVerify(lease, Product, licenseHash, deviceHash, out var payload, out string error);
 
         Assert.False(verified);
-        Assert.Null(verifiedPayload);
+        Assert.Null(payload);
         Assert.NotEmpty(error);
     }
 

@@ -53,6 +53,7 @@ public sealed class WineTests
         File.Delete(LeasePath);
         if (present)
         {
+            // Lease-shaped ({"product":"Example Product"} and a made-up signature), but not verifiable.
             File.WriteAllText(LeasePath, "eyJwcm9kdWN0IjoiRXhhbXBsZSBQcm9kdWN0In0.c2lnbmF0dXJl");
         }
     }
