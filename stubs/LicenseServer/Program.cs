@@ -17,7 +17,7 @@ app.MapPost("/v1/license/check", async (HttpRequest request) =>
 {
     var check = await ReadCheckAsync(request, needsLicenseHash: true);
     if (check is null) return Results.BadRequest();
-    string asked = check.LicenseHash![..Math.Min(12, check.LicenseHash!.Length)];
+    string asked = check.LicenseHash![..Math.Min(12, check.LicenseHash.Length)];
     return Results.Json(
         new { status = "not_found", message = $"No {check.Product} license matches {asked}." },
         statusCode: StatusCodes.Status404NotFound);
