@@ -137,10 +137,16 @@ internal static class Program
                 CleanupFromManifest(wrapperDir, manifestPath);
 
                 string payloadZipExtract = Path.Combine(Path.GetTempPath(), "FDPayload_" + Guid.NewGuid().ToString("N") + ".zip");
-                ExtractResource("Payload.zip", payloadZipExtract);
+                try
+                {
+                    ExtractResource("Payload.zip", payloadZipExtract);
 
-                extractedRelativeFiles = ExtractPayloadWithManifest(payloadZipExtract, wrapperDir, wrapperPath, manifestOwnedPayloadFiles);
-                TryDelete(payloadZipExtract);
+                    extractedRelativeFiles = ExtractPayloadWithManifest(payloadZipExtract, wrapperDir, wrapperPath, manifestOwnedPayloadFiles);
+                }
+                finally
+                {
+                    TryDelete(payloadZipExtract);
+                }
                 WriteManifest(manifestPath, extractedRelativeFiles);
             }
             else
