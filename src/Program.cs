@@ -292,11 +292,11 @@ internal static class Program
 
                 if (ExtractInWorkingDirectory && !string.IsNullOrWhiteSpace(manifestPath))
                 {
-                    CleanupFromManifest(wrapperDir, manifestPath!);
+                    CleanupFromManifest(wrapperDir, manifestPath);
                 }
                 else if (!string.IsNullOrWhiteSpace(extractRoot))
                 {
-                    TryDeleteDirectory(extractRoot!);
+                    TryDeleteDirectory(extractRoot);
                 }
 
                 if (!string.IsNullOrWhiteSpace(launchInfoPath))
@@ -330,7 +330,7 @@ internal static class Program
 
             if (!string.IsNullOrWhiteSpace(launchInfoPath))
             {
-                TryDelete(launchInfoPath!);
+                TryDelete(launchInfoPath);
             }
 
             try
@@ -338,11 +338,11 @@ internal static class Program
                 string? wrapperDir = Path.GetDirectoryName(Environment.ProcessPath ?? Process.GetCurrentProcess().MainModule?.FileName ?? "");
                 if (ExtractInWorkingDirectory && !string.IsNullOrWhiteSpace(wrapperDir) && !string.IsNullOrWhiteSpace(manifestPath))
                 {
-                    CleanupFromManifest(wrapperDir!, manifestPath!);
+                    CleanupFromManifest(wrapperDir, manifestPath);
                 }
                 else if (!ExtractInWorkingDirectory && !string.IsNullOrWhiteSpace(extractRoot))
                 {
-                    TryDeleteDirectory(extractRoot!);
+                    TryDeleteDirectory(extractRoot);
                 }
             }
             catch { }
@@ -470,7 +470,7 @@ internal static class Program
             string? destinationDirectory = Path.GetDirectoryName(destinationPath);
             if (!string.IsNullOrWhiteSpace(destinationDirectory))
             {
-                Directory.CreateDirectory(destinationDirectory!);
+                Directory.CreateDirectory(destinationDirectory);
             }
 
             if (File.Exists(destinationPath))
@@ -643,7 +643,7 @@ internal static class Program
                    dir.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase) &&
                    !dir.Equals(root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
             {
-                directoriesToConsider.Add(dir!);
+                directoriesToConsider.Add(dir);
                 dir = Path.GetDirectoryName(dir);
             }
 
@@ -750,7 +750,7 @@ internal static class Program
 
     // Calls the Win32 API to resolve an 8.3 short path for an existing directory.
     [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
-    private static extern uint GetShortPathNameW(string lpszLongPath, System.Text.StringBuilder lpszShortPath, uint cchBuffer);
+    private static extern uint GetShortPathNameW(string lpszLongPath, StringBuilder lpszShortPath, uint cchBuffer);
 
     private static string TryGetAsciiShortPath(string path)
     {
@@ -761,7 +761,7 @@ internal static class Program
                 return path;
             }
 
-            var buf = new System.Text.StringBuilder(512);
+            var buf = new StringBuilder(512);
             uint result = GetShortPathNameW(path, buf, (uint)buf.Capacity);
             if (result == 0)
             {
@@ -770,7 +770,7 @@ internal static class Program
 
             if (result >= (uint)buf.Capacity)
             {
-                buf = new System.Text.StringBuilder((int)result + 1);
+                buf = new StringBuilder((int)result + 1);
                 result = GetShortPathNameW(path, buf, (uint)buf.Capacity);
                 if (result == 0)
                 {
